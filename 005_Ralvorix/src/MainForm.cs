@@ -729,6 +729,8 @@ namespace Ralvorix
             
 				if (pl.Description.Substring(0,3) == "USB")
 					pl.con = new UsbConnection(pl.PortName);
+				if (pl.Description.Substring(0,3) == "HID")
+					pl.con = new HidConnection(pl.PortName, pl.description);
             
 				// The receive handler is attached before the start order so the first replies
 				// reach RxHandler.

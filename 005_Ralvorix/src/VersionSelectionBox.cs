@@ -5,7 +5,6 @@ using System.Data;
 using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
-using Ralvorix.Constants;
 using Ralvorix.RBF;
 using Ralvorix.IO;
 
