@@ -9,6 +9,8 @@ using Ralvorix;
 using Ralvorix.IO;
 using Xunit;
 
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Upgrader.Tests
 {
     /// <summary>
@@ -19,7 +21,7 @@ namespace Upgrader.Tests
     /// </summary>
     public class AppDriver
     {
-        public static readonly string Bin = Path.GetDirectoryName(typeof(AppDriver).Assembly.Location);
+        public static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
         public static readonly string Rbfe = Path.Combine(Bin, "rbfe");
 
         /// <summary>Empties rbfe/ and builds the given dumps into it.</summary>
@@ -119,7 +121,7 @@ namespace Upgrader.Tests
             while (!Ui(condition))
             {
                 if (DateTime.Now > end) throw new TimeoutException("waiting for " + what);
-                Thread.Sleep(100);
+                Thread.Sleep(20);
             }
         }
 

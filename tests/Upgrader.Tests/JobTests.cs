@@ -37,7 +37,7 @@ namespace Upgrader.Tests
         /// <summary>An AVR firmware 1.1 with user bytes 0x10, 0x11 marked in the .ees.</summary>
         static string AvrFirmware(string dir)
         {
-            string rom = FirmwareFiles.WriteRom(dir, "overloader", 0xa002, 1, 1);
+            string rom = FirmwareFiles.WriteRom(dir, "overloader", 0xa002, 1, 1, 0, 0, 1500);
             FirmwareFiles.WriteEep(rom, new Dictionary<int, byte> { { 0x10, 0x31 }, { 0x11, 0x32 }, { 0x12, 0x33 } });
             FirmwareFiles.WriteEes(rom, new Dictionary<int, byte> { { 0x10, 0xFF }, { 0x11, 0xFF }, { 0x12, 0x00 } });
             return rom;
@@ -69,9 +69,11 @@ namespace Upgrader.Tests
             FirmwareFiles.WriteChangeLog(v11, 1, 1, "Neu in 1.1", "New in 1.1");
             string v12 = FirmwareFiles.WriteRom(dir, "v12", 0xa002, 1, 2, 1, 1);
             string v13 = FirmwareFiles.WriteRom(dir, "v13", 0xa002, 1, 3);
-            string v14 = FirmwareFiles.WriteRom(dir, "v14", 0xa002, 1, 4);
-            AppDriver.FirmwareFolder(v11, v12, v13);
-            File.Copy(FirmwareFiles.Build(v14, 999), Path.Combine(AppDriver.Rbfe, "v14.rbfe"));
+            string v09 = FirmwareFiles.WriteRom(dir, "v09", 0xa002, 0, 9);
+            AppDriver.FirmwareFolder(v11, v12);
+            // 1.3 is made for this device's serial, 0.9 for another one
+            File.Copy(FirmwareFiles.Build(v13, 1001), Path.Combine(AppDriver.Rbfe, "v13.rbfe"));
+            File.Copy(FirmwareFiles.Build(v09, 999), Path.Combine(AppDriver.Rbfe, "v09.rbfe"));
             AppDriver.Run(nameof(InApp.ChooseVersion), "USB,1001,a002,20,a002,1.0,1=14");
         }
 
@@ -212,9 +214,10 @@ namespace Upgrader.Tests
                 Action<int> select = r => typeof(VersionSelectionBox).GetMethod("dgvRbfList_CellClick", BindingFlags.NonPublic | BindingFlags.Instance)
                                                                      .Invoke(vsb, new object[] { null, new DataGridViewCellEventArgs(0, r) });
 
-                // newest first; 1.4 is made for another serial and is not offered
+                // newest first; 0.9 is made for another serial and is not offered
                 Assert.Equal(new[] { "1.3", "1.2", "1.1" }, app.Ui(() => list.Cast<RbfDescription>().Select(d => d.strAppVersion).ToArray()));
                 Assert.True(app.Ui(() => next.Enabled));
+                Assert.Equal(Color.MediumVioletRed, app.Ui(() => color(0)));
                 // 1.2 needs 1.1 on the device
                 Assert.False(app.Ui(() => { select(1); return next.Enabled; }));
                 Assert.Equal(Color.LightSlateGray, app.Ui(() => color(1)));
@@ -233,15 +236,15 @@ namespace Upgrader.Tests
                 app.Ui(() => { AppDriver.Control<Button>(box, "buttonContinue").PerformClick(); return 0; });
 
                 int progress = 0;
-                bool aborted = false;
+                bool continued = false;
                 app.WaitFor(() =>
                 {
                     progress = Math.Max(progress, app.Get<ProgressBar>("pbAction").Value);
-                    aborted |= app.State == 8;
+                    continued |= app.State == 9;
                     return app.State == 7 && app.Row(0).Version == "1.1" && !app.Get<bool>("doStartDevice");
                 }, "the update to finish", 120);
                 Assert.True(progress > 0, "the progress bar never moved");
-                Assert.Equal(resumed, aborted);
+                Assert.Equal(resumed, continued);
                 Assert.Equal(1, app.Row(0).UpdateMode);
                 Assert.Contains("fertig", app.Ui(() => app.Get<RichTextBox>("rtb").Text));
             }
