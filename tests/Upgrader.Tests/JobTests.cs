@@ -295,10 +295,11 @@ namespace Upgrader.Tests
             {
                 Button search = app.Get<Button>("buttonSearch");
                 GroupBox param = app.Get<GroupBox>("bpParam");
-                Assert.True(app.Ui(() => search.Bounds.IntersectsWith(param.Bounds)));
+                // the tall search button covers the parameter box until the hidden spot is clicked
+                Assert.True(app.Ui(() => search.Bottom > param.Top), app.Ui(() => search.Bounds + " " + param.Bounds));
                 app.Click("SectrectKey1_Click");
                 app.WaitFor(() => search.Height == 53, "the search button to shrink");
-                Assert.False(app.Ui(() => search.Bounds.IntersectsWith(param.Bounds)));
+                Assert.True(app.Ui(() => search.Bottom <= param.Top), app.Ui(() => search.Bounds + " " + param.Bounds));
                 Assert.True(app.Ui(() => param.Visible && app.Get<CheckBox>("AutoContinue").Visible));
             }
 
