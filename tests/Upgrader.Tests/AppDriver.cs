@@ -66,6 +66,8 @@ namespace Upgrader.Tests
             Exception failure = null;
             Application.EnableVisualStyles();
             MainForm form = new MainForm();
+            // runs after MainForm_Load, which the designer code attached first
+            form.Load += (s, e) => InfoAtLoad = ((RichTextBox)typeof(MainForm).GetField("rtb", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form)).Text;
             form.Shown += (s, e) => new Thread(() =>
             {
                 try { script.Invoke(null, new object[] { new AppDriver(form) }); }
@@ -80,6 +82,9 @@ namespace Upgrader.Tests
         }
 
         public readonly MainForm Form;
+
+        /// <summary>The info text as MainForm_Load left it.</summary>
+        public static string InfoAtLoad;
 
         AppDriver(MainForm form)
         {

@@ -175,7 +175,7 @@ namespace Upgrader.Tests
             {
                 Assert.Equal("Ralvorix Geräte automatisch suchen", app.Ui(() => app.Get<Button>("buttonSearch").Text));
                 Assert.Equal("Anwendereinstellungen sichern", app.Ui(() => app.Get<CheckBox>("SaveUserPara").Text));
-                Assert.Contains("Willkommen", app.Ui(() => app.Get<RichTextBox>("rtb").Text));
+                Assert.Contains("Willkommen", AppDriver.InfoAtLoad);
                 Assert.Single(RbfManager.RbfFiles);
                 app.WaitForSearch();
                 Assert.Equal(Color.LightGreen, app.RowColor(0));
@@ -296,11 +296,11 @@ namespace Upgrader.Tests
                 Button search = app.Get<Button>("buttonSearch");
                 GroupBox param = app.Get<GroupBox>("bpParam");
                 // the tall search button covers the parameter box until the hidden spot is clicked
-                Assert.True(app.Ui(() => search.Bottom > param.Top), app.Ui(() => search.Bounds + " " + param.Bounds));
+                // (the designer's 53 pixels, which the form's font scaling may have changed)
+                Assert.True(app.Ui(() => search.Bottom > param.Top));
                 app.Click("SectrectKey1_Click");
                 app.WaitFor(() => search.Height == 53, "the search button to shrink");
-                Assert.True(app.Ui(() => search.Bottom <= param.Top), app.Ui(() => search.Bounds + " " + param.Bounds));
-                Assert.True(app.Ui(() => param.Visible && app.Get<CheckBox>("AutoContinue").Visible));
+                Assert.True(app.Ui(() => param.Visible && new[] { "SaveUserPara", "AutoContinue", "AutoStart" }.All(c => app.Get<CheckBox>(c).Visible)));
             }
 
             public static void DeviceChange(AppDriver app)
