@@ -756,6 +756,8 @@ namespace Ralvorix
 			
 			// rbfDescription und DevSerialNumber und AppMagic ist möglicherweise schon vorhanden
 			
+			// Only one port is connected at a time: close the one used before.
+			if (e.ColumnIndex == COL_ACTION_BUTTON && !LoadingIsActive) CloseConnection();
 			// pl wird auch in anderen Funktionen gebraucht das ist der PortList.Element
 			pl = (PortList) lbPortList.SelectedItem;
 			

@@ -52,10 +52,10 @@ namespace Upgrader.Tests
             using (Process p = Process.Start(psi))
             {
                 var err = p.StandardError.ReadToEndAsync();
-                string output = p.StandardOutput.ReadToEnd();
+                var output = p.StandardOutput.ReadToEndAsync();
                 bool ended = p.WaitForExit(180000);
                 if (!ended) p.Kill();
-                Assert.True(ended && p.ExitCode == 0, script + " failed:\n" + output + err.Result);
+                Assert.True(ended && p.ExitCode == 0, script + (ended ? " failed:\n" : " did not end:\n") + output.Result + err.Result);
             }
         }
 

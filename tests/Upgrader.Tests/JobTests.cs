@@ -34,6 +34,14 @@ namespace Upgrader.Tests
                        .ToDictionary(l => l.Split(' ')[1], l => l.Substring(l.IndexOf(' ', 2) + 1));
         }
 
+        /// <summary>The device's flash holds every word of the .rom.</summary>
+        static void AssertFlashHolds(string dump, uint serial, string rom)
+        {
+            Dictionary<string, string> flash = Memory(dump, serial, 'F');
+            foreach (string line in File.ReadAllLines(rom))
+                Assert.Equal(line.Substring(7, 4), flash[line.Substring(0, 6)]);
+        }
+
         /// <summary>An AVR firmware 1.1 with user bytes 0x10, 0x11 marked in the .ees.</summary>
         static string AvrFirmware(string dir)
         {
@@ -88,14 +96,24 @@ namespace Upgrader.Tests
             AppDriver.Run(keepUserSettings ? nameof(InApp.Update) : nameof(InApp.UpdateWithoutUserSettings),
                           link + ",1001,a002,20,a002,1.0,1=14/10=21/11=22/12=23", dump);
 
-            Dictionary<string, string> flash = Memory(dump, 1001, 'F');
-            foreach (string line in File.ReadAllLines(rom))
-                Assert.Equal(line.Substring(7, 4), flash[line.Substring(0, 6)]);
+            AssertFlashHolds(dump, 1001, rom);
             Dictionary<string, string> eep = Memory(dump, 1001, 'E');
             Assert.Equal("14", eep["0001"]);
             Assert.Equal(keepUserSettings ? "21" : "31", eep["0010"]);
             Assert.Equal(keepUserSettings ? "22" : "32", eep["0011"]);
             Assert.Equal("33", eep["0012"]);
+        }
+
+        [Fact]
+        public void SecondUpdateInOneRunOnAnotherLink()
+        {
+            string dir = TempDir(), dump = TempDir();
+            string rom = AvrFirmware(dir);
+            AppDriver.FirmwareFolder(rom);
+            AppDriver.Run(nameof(InApp.UpdateTwoDevices), "COM3,1003,a002,20,a002,1.0,1=14;USB,1001,a002,20,a002,1.0,1=14", dump);
+
+            AssertFlashHolds(dump, 1003, rom);
+            AssertFlashHolds(dump, 1001, rom);
         }
 
         [Fact]
@@ -131,9 +149,7 @@ namespace Upgrader.Tests
             // write order 12 is the first WRITEFLASH of page 1, behind continue marker 1
             AppDriver.Run(nameof(InApp.UpdateResumed), "USB,1001,a002,20,a002,1.0,1=14", dump, "12");
 
-            Dictionary<string, string> flash = Memory(dump, 1001, 'F');
-            foreach (string line in File.ReadAllLines(rom))
-                Assert.Equal(line.Substring(7, 4), flash[line.Substring(0, 6)]);
+            AssertFlashHolds(dump, 1001, rom);
             Assert.Equal("14", Memory(dump, 1001, 'E')["0001"]);
         }
 
@@ -227,10 +243,9 @@ namespace Upgrader.Tests
                 app.WaitFor(() => app.Row(0).NewVersion == "1.1", "the chosen version in the row");
             }
 
-            static void RunUpdate(AppDriver app, bool resumed)
+            static void RunUpdate(AppDriver app, bool resumed, int row = 0)
             {
-                app.WaitForSearch();
-                app.ClickCell(0, 6);
+                app.ClickCell(row, 6);
                 InfoBox box = app.Dialog<InfoBox>();
                 Assert.Contains("1.0", app.Ui(() => AppDriver.Control<Label>(box, "lbAction").Text));
                 app.Ui(() => { AppDriver.Control<Button>(box, "buttonContinue").PerformClick(); return 0; });
@@ -241,28 +256,38 @@ namespace Upgrader.Tests
                 {
                     progress = Math.Max(progress, app.Get<ProgressBar>("pbAction").Value);
                     continued |= app.State == 9;
-                    return app.State == 7 && app.Row(0).Version == "1.1" && !app.Get<bool>("doStartDevice");
+                    return app.State == 7 && app.Row(row).Version == "1.1" && !app.Get<bool>("doStartDevice");
                 }, "the update to finish", 120);
                 Assert.True(progress > 0, "the progress bar never moved");
                 Assert.Equal(resumed, continued);
-                Assert.Equal(1, app.Row(0).UpdateMode);
+                Assert.Equal(1, app.Row(row).UpdateMode);
                 Assert.Contains("fertig", app.Ui(() => app.Get<RichTextBox>("rtb").Text));
             }
 
             public static void Update(AppDriver app)
             {
+                app.WaitForSearch();
                 RunUpdate(app, false);
             }
 
             public static void UpdateWithoutUserSettings(AppDriver app)
             {
                 app.Ui(() => app.Get<CheckBox>("SaveUserPara").Checked = false);
+                app.WaitForSearch();
                 RunUpdate(app, false);
             }
 
             public static void UpdateResumed(AppDriver app)
             {
+                app.WaitForSearch();
                 RunUpdate(app, true);
+            }
+
+            public static void UpdateTwoDevices(AppDriver app)
+            {
+                app.WaitForSearch();
+                RunUpdate(app, false, 0);
+                RunUpdate(app, false, 1);
             }
 
             public static void LapCounter(AppDriver app)
