@@ -245,19 +245,28 @@ namespace Upgrader.Tests
 
             static void RunUpdate(AppDriver app, bool resumed, int row = 0)
             {
+                // The bar is read each time the loader reports progress: a short upload ends between two polls.
+                int progress = 0;
+                BootFormat bf = app.Get<BootFormat>("bf");
+                FieldInfo ah = typeof(BootFormat).GetField("ah", BindingFlags.NonPublic | BindingFlags.Instance);
+                BootFormat.ActionHandler report = (BootFormat.ActionHandler)ah.GetValue(bf);
+                ah.SetValue(bf, (BootFormat.ActionHandler)(act =>
+                {
+                    report(act);
+                    progress = Math.Max(progress, app.Get<ProgressBar>("pbAction").Value);
+                }));
                 app.ClickCell(row, 6);
                 InfoBox box = app.Dialog<InfoBox>();
                 Assert.Contains("1.0", app.Ui(() => AppDriver.Control<Label>(box, "lbAction").Text));
                 app.Ui(() => { AppDriver.Control<Button>(box, "buttonContinue").PerformClick(); return 0; });
 
-                int progress = 0;
                 bool continued = false;
                 app.WaitFor(() =>
                 {
-                    progress = Math.Max(progress, app.Get<ProgressBar>("pbAction").Value);
                     continued |= app.State == 9;
                     return app.State == 7 && app.Row(row).Version == "1.1" && !app.Get<bool>("doStartDevice");
                 }, "the update to finish", 120);
+                ah.SetValue(bf, report);
                 Assert.True(progress > 0, "the progress bar never moved");
                 Assert.Equal(resumed, continued);
                 Assert.Equal(1, app.Row(row).UpdateMode);
@@ -310,6 +319,8 @@ namespace Upgrader.Tests
                 VersionSelectionBox vsb = app.Dialog<VersionSelectionBox>();
                 Assert.Equal("New in 1.1", app.Ui(() => AppDriver.Control<RichTextBox>(vsb, "rtbChangeLog").Text));
                 app.Ui(() => { AppDriver.Control<Button>(vsb, "buttonBreak").PerformClick(); return 0; });
+                // ShowDialog has returned: a close of the main form inside its loop would be lost
+                app.WaitFor(() => !app.Get<bool>("LockDeviceChange"), "the dialog to close");
                 app.Click("buttonDE_Click");
                 app.WaitFor(() => app.Get<Button>("buttonSearch").Text == "Ralvorix Geräte automatisch suchen", "German texts");
                 Assert.Equal("Gerät", app.Ui(() => app.Get<DataGridViewTextBoxColumn>("AppName").HeaderText));
