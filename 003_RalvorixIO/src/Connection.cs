@@ -153,10 +153,11 @@ namespace Ralvorix.IO
             try
             {
                 int i, j;
-                // Needs at least three bytes (length, CRC, id) to test a start position. If none
-                // matches, nothing is discarded and the buffer waits for more data.
+                // Needs at least three bytes (length, CRC, id) to test a start position, and the
+                // CRC is only taken over a frame that is whole in the buffer. If none matches,
+                // nothing is discarded and the buffer waits for more data.
                 for (j = 0; RxLen - j >= 3; j++) // j ist der SYNC Index
-                    if (RxBuf[j] >= 4 && isValidRequest(RxBuf[j + 2]) && CalcCRC(RxBuf, j) == RxBuf[j + 1])
+                    if (RxBuf[j] >= 4 && j + RxBuf[j] <= RxLen && isValidRequest(RxBuf[j + 2]) && CalcCRC(RxBuf, j) == RxBuf[j + 1])
                     {
                         if (j > 0)
                         {

@@ -160,6 +160,9 @@ namespace Ralvorix.IO
         {
             int status;
 
+            // an open after a close may be closed again
+            disposed = false;
+
  
             String strPort = PortName.Substring(3);
             int i;

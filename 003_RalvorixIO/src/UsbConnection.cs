@@ -43,6 +43,7 @@ namespace Ralvorix.IO
 			{
 				for(UInt32 ix = 0; ix < PortNum; ix++)
 				{
+					PortSerial = PortName = "";
 					if (SiUSBXp.SI_GetProductString(ix, SerialBuffer, 0) == SiUSBXp.SI_SUCCESS)
 					{
 						// Driver strings are NUL-terminated; at most 255 characters are taken.
@@ -59,8 +60,8 @@ namespace Ralvorix.IO
 
 						PortName = System.Text.Encoding.ASCII.GetString(DescBuffer, 0, i);
 					}
-					// If a product-string call fails, the value from the previous device is
-					// reused.
+					// If a product-string call fails, the value stays empty; without a serial the
+					// device is not listed.
 					PortDescription pd = PortManager.GetUsbDevice(PortSerial);
 					if (pd != null)
 					{
@@ -102,6 +103,9 @@ namespace Ralvorix.IO
 			UInt32 Queue = 0;
 
 			byte ModemStat = 0;
+
+			// an open after a close may be closed again
+			disposed = false;
 
             // Accepts "USB<n>" optionally followed by ":..."; only the digits before the colon
             // form the device index.
@@ -150,6 +154,7 @@ namespace Ralvorix.IO
 		public override void SetBaudrate(UInt32 iBaudRate)
 		{
 			int Status = SiUSBXp.SI_SetBaudRate(PortHandle, iBaudRate);
+			if (Status != SiUSBXp.SI_SUCCESS) throw new System.IO.IOException();
 		}
 
 		public override void Transmit(Byte[] b)
@@ -190,7 +195,7 @@ namespace Ralvorix.IO
 		{
 			int Status;
 
-			// Runs once; later Close or Dispose calls do nothing even if SI_Close failed.
+			// Runs once per Open; later Close or Dispose calls do nothing even if SI_Close failed.
 			if (!disposed && disposing!= false)
 			{
 				// PortNumber is unsigned, so this test is always true.

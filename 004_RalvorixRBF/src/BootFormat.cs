@@ -635,7 +635,8 @@ namespace Ralvorix.RBF
         private string BuildCreationTime()
         {
             DateTime dt = DateTime.Now;
-            return (string.Format("{0:g}", dt));
+            // The field holds exactly 16 characters, so the pattern does not follow the culture.
+            return (string.Format(CultureInfo.InvariantCulture, "{0:yyyy.MM.dd HH:mm}", dt));
         }
 
         public void BuildRbfFile(string Name, string RbfName, uint SerialNumber)
@@ -779,8 +780,11 @@ namespace Ralvorix.RBF
             }
             catch (Exception e)
             {
+                if (fs != null) fs.Close();
                 fs = null;
+                File.Delete(RbfName);
                 Base.WriteLine(e.ToString());
+                throw;
             }
         }
 
@@ -1004,7 +1008,11 @@ namespace Ralvorix.RBF
 				Crypto.EncodeFile (RbfName, RbfName + "e");
 			}
 			catch (Exception) {
+				if (sr != null) sr.Close ();
+				if (fs != null) fs.Close ();
 				fs = null;
+				File.Delete (RbfName);
+				throw;
 			}
         }
 
@@ -1043,6 +1051,7 @@ namespace Ralvorix.RBF
             }
             catch (Exception)
             {
+                if (fsRbf != null) fsRbf.Close();
                 fsRbf = null;
                 Flag = RBF_WRONG_PATH;
                 return;
@@ -1278,6 +1287,7 @@ namespace Ralvorix.RBF
             }
             catch (Exception)
             {
+                if (fsRbf != null) fsRbf.Close();
                 fsRbf = null;
                 Flag = RBF_WRONG_PATH;
                 return;
@@ -1571,8 +1581,8 @@ namespace Ralvorix.RBF
         }
 
         /// <summary>
-        /// Requests the row back from the device; the request carries the current FlashLen, which
-        /// is left from the previous row.
+        /// Requests the row back from the device; only EEPROM rows are read, so the request carries
+        /// the size of an EEPROM row in bytes.
         /// </summary>
         private void DoPicFlashRead()
         {
@@ -1584,7 +1594,7 @@ namespace Ralvorix.RBF
             Order o = OrderPool.NewOrder((byte)(READ_PM + FlashTyp), HeadLen);
             o.AddLong(FlashAddr);
             o.AddWord(FlashTyp);
-            o.AddWord(FlashLen);
+            o.AddWord(RbfPicMemRow.EE30F_ROW_SIZE * 2);
 
             con.Transmit(o);
             OrderPool.FreeOrder(o);
@@ -1655,22 +1665,22 @@ namespace Ralvorix.RBF
                 // continuing, because later write chunks substitute those saved bytes.
                 case READ_EEP:
                     HandleEEP(o);
-                    break;
+                    return;
                 case READ_PM:
                 case READ_CM:
                     BootAction();
                     break;
                 case READ_EE:
                     Handle_PIC_EE(o);
-                    break;
+                    return;
                 default:
                     Base.WriteLine("HandleBootAck DEFAULT !!!");
                     StopBootAction();
                     break;
             }
 
-            // Read replies reach FreeOrder twice, once inside HandleEEP or Handle_PIC_EE and once
-            // here.
+            // Read replies are given back to the pool by HandleEEP or Handle_PIC_EE, all others
+            // here, each once.
             OrderPool.FreeOrder(o);
         }
 

@@ -382,7 +382,8 @@ namespace Ralvorix
 
         private void ReceiveBootData(Order o)
 		{
-			AppMagixNumber = o.GetWord( pl.HeadLen + 10 );
+			// Replies always carry a three-byte header, whatever HeadLen a device answered before.
+			AppMagixNumber = o.GetWord( 3 + 10 );
 			if( AppMagixNumber == 0xD014 )
 			{
                 // For application magic 0xD014 the 101 reply is copied into a new Order. A
@@ -578,9 +579,10 @@ namespace Ralvorix
 					( orderType & ~0x80 ) == 107 )
 				{
 					// A 107 reply arriving while no load runs answers ReadLapCounterApplIndicator.
-					// Only its byte at HeadLen+5 (20 means application OK) is used. The boot data
-					// processed is the copy kept in lastHandleBootData.
-					Boolean  apllOK = o.GetByte(pl.HeadLen + 5) == 20;
+					// Only its byte at 3+5, EEPROM[1] behind the three-byte header (20 means
+					// application OK), is used. The boot data processed is the copy kept in
+					// lastHandleBootData.
+					Boolean  apllOK = o.GetByte(3 + 5) == 20;
 					HandleBootDataCallback     bootData = new HandleBootDataCallback( HandleBootData );
 					this.Invoke( bootData, new object[] { lastHandleBootData, apllOK  } );
 					OrderPool.FreeOrder( o );	// recycle
@@ -588,7 +590,7 @@ namespace Ralvorix
 				else
 				{
 					if( bf != null ) bf.HandleBootAck(o);			// handle ein Order der im Downloadzustand empfangen wird
-					OrderPool.FreeOrder( o );	// recycle
+					else OrderPool.FreeOrder( o );	// recycle; HandleBootAck gives o back itself
 				}
 			}
 		}
@@ -723,7 +725,8 @@ namespace Ralvorix
             try
             {
 				// The first three characters of Description choose the connection type. A shorter
-				// text throws and is swallowed below.
+				// text, an unknown type or a port that does not open throws; the connection is then
+				// closed again below.
 				if (pl.Description.Substring(0,3) == "COM")
 					pl.con = new ComConnection(pl.PortName);
             
@@ -742,7 +745,7 @@ namespace Ralvorix
 				pl.con.Transmit(OrderPool.NewOrder(STARTBOOTLOADER, pl.HeadLen ));
 				SetWaitLoader(true);
             }
-            catch (Exception) { }
+            catch (Exception) { CloseConnection(); }
 
 		}
 		#endregion
@@ -766,7 +769,7 @@ namespace Ralvorix
 				prgStat = PRGSTAT_SELECT_ROW;
 				ScanningIndex = e.RowIndex;
 				OpenConnection( e.RowIndex );
-				if( pl.getAction == 1 /* UPDATE */ )
+				if( pl.con != null && pl.getAction == 1 /* UPDATE */ )
 				{
 				    // The next HandleBootData for this port shows the InfoBox and starts the load.
 				    doStartLoading = true;

@@ -189,10 +189,11 @@ namespace Ralvorix
         
         #region user_input
         /// <summary>
-        /// A click on the header gives RowIndex -1, which selectVersion does not guard against.
+        /// A click on the header gives RowIndex -1, which selects nothing.
         /// </summary>
         private void dgvRbfList_CellClick(object sender, DataGridViewCellEventArgs e)
             {
+            if (e.RowIndex < 0) return;
             selectVersion(e.RowIndex);
             }
 

@@ -1,7 +1,5 @@
 using System;
-using System.Globalization;
 using System.IO;
-using System.Threading;
 using Ralvorix.IO;
 using Ralvorix.RBF;
 
@@ -25,9 +23,6 @@ namespace BuildRbf
             string rbf = dump.Substring(0, dump.Length - 4) + ".rbf";
             uint serial = args.Length > 1 ? uint.Parse(args[1]) : 0;
 
-            // The creation time is written with "{0:g}" into a 16-character field; the invariant
-            // culture fills it exactly.
-            Thread.CurrentThread.CurrentCulture = CultureInfo.InvariantCulture;
             Base.il = Console.WriteLine;
 
             BootFormat bf = new BootFormat(null, null, null);

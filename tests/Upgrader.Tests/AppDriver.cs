@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -154,6 +155,14 @@ namespace Upgrader.Tests
         public System.Drawing.Color RowColor(int i)
         {
             return Ui(() => Get<DataGridView>("dgv").Rows[i].Cells[0].Style.BackColor);
+        }
+
+        /// <summary>The free orders of OrderPool hold one order twice: two users would get it at once.</summary>
+        public static bool PoolHoldsAnOrderTwice()
+        {
+            FieldInfo pool = typeof(OrderPool).GetField("op", BindingFlags.NonPublic | BindingFlags.Static);
+            Order[] free = ((Queue<Order>)pool.GetValue(null)).ToArray();
+            return free.Distinct().Count() != free.Length;
         }
 
         /// <summary>Waits for a dialog of type T that the program opened.</summary>

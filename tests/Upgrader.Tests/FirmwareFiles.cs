@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
-using System.Threading;
 using System.Xml.Linq;
 using Ralvorix.RBF;
 
@@ -101,19 +99,9 @@ namespace Upgrader.Tests
         public static string Build(string dumpPath, uint serial = 0)
         {
             string rbf = dumpPath.Substring(0, dumpPath.Length - 4) + ".rbf";
-            // BuildCreationTime writes "{0:g}" into a 16-byte field: the invariant culture fills it exactly.
-            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
-            Thread.CurrentThread.CurrentCulture = CultureInfo.InvariantCulture;
-            try
-            {
-                BootFormat bf = new BootFormat(null, null, null);
-                bf.ScanFile(dumpPath);
-                bf.BuildRbfFile(dumpPath, rbf, serial);
-            }
-            finally
-            {
-                Thread.CurrentThread.CurrentCulture = culture;
-            }
+            BootFormat bf = new BootFormat(null, null, null);
+            bf.ScanFile(dumpPath);
+            bf.BuildRbfFile(dumpPath, rbf, serial);
             return rbf + "e";
         }
 

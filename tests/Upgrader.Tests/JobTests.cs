@@ -234,6 +234,8 @@ namespace Upgrader.Tests
                 Assert.Equal(new[] { "1.3", "1.2", "1.1" }, app.Ui(() => list.Cast<RbfDescription>().Select(d => d.strAppVersion).ToArray()));
                 Assert.True(app.Ui(() => next.Enabled));
                 Assert.Equal(Color.MediumVioletRed, app.Ui(() => color(0)));
+                // a click on the header (row -1) keeps the choice
+                Assert.True(app.Ui(() => { select(-1); return next.Enabled; }));
                 // 1.2 needs 1.1 on the device
                 Assert.False(app.Ui(() => { select(1); return next.Enabled; }));
                 Assert.Equal(Color.LightSlateGray, app.Ui(() => color(1)));
@@ -246,7 +248,9 @@ namespace Upgrader.Tests
             static void RunUpdate(AppDriver app, bool resumed, int row = 0)
             {
                 // The bar is read each time the loader reports progress: a short upload ends between two polls.
+                // The order pool is looked at there too, on the loader's thread.
                 int progress = 0;
+                bool twice = false;
                 BootFormat bf = app.Get<BootFormat>("bf");
                 FieldInfo ah = typeof(BootFormat).GetField("ah", BindingFlags.NonPublic | BindingFlags.Instance);
                 BootFormat.ActionHandler report = (BootFormat.ActionHandler)ah.GetValue(bf);
@@ -254,6 +258,7 @@ namespace Upgrader.Tests
                 {
                     report(act);
                     progress = Math.Max(progress, app.Get<ProgressBar>("pbAction").Value);
+                    twice |= AppDriver.PoolHoldsAnOrderTwice();
                 }));
                 app.ClickCell(row, 6);
                 InfoBox box = app.Dialog<InfoBox>();
@@ -271,6 +276,7 @@ namespace Upgrader.Tests
                 Assert.Equal(resumed, continued);
                 Assert.Equal(1, app.Row(row).UpdateMode);
                 Assert.Contains("fertig", app.Ui(() => app.Get<RichTextBox>("rtb").Text));
+                Assert.False(twice, "an answer went back to the order pool twice");
             }
 
             public static void Update(AppDriver app)

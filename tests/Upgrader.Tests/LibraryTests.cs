@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Ralvorix;
 using Ralvorix.Core;
 using Ralvorix.IO;
@@ -77,9 +79,18 @@ namespace Upgrader.Tests
             FirmwareFiles.WriteEes(rom, new Dictionary<int, byte> { { 4, 0xFF }, { 5, 0xFF } });
             FirmwareFiles.WriteEep(rom, Enumerable.Range(0x10, 8).ToDictionary(a => a, a => (byte)(a * 3)));
             FirmwareFiles.WriteChangeLog(rom, 1, 5, "Übertragung für große Dateien repariert", "large file upload fixed");
-            BootFormat bf = ReadBack(FirmwareFiles.Build(rom, 4711));
+            // built where the short date and time are longer than the 16-character creation time field
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            CultureInfo longDate = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+            longDate.DateTimeFormat.ShortDatePattern = "dddd, dd MMMM yyyy";
+            Thread.CurrentThread.CurrentCulture = longDate;
+            string rbfe;
+            try { rbfe = FirmwareFiles.Build(rom, 4711); }
+            finally { Thread.CurrentThread.CurrentCulture = culture; }
+            BootFormat bf = ReadBack(rbfe);
 
             AssertApplication(bf.rbfd, 0xA1B2, "1.5", 2, "ralvorix", 4711, "1.4");
+            Assert.Matches(@"^\d{4}\.\d\d\.\d\d \d\d:\d\d$", bf.rbfd.RbfCreationTime);
             Assert.Equal("Übertragung für große Dateien repariert", ChangeLogManager.CultText(bf.rbfd.AppChangeLog, "de"));
             Assert.Equal("large file upload fixed", ChangeLogManager.CultText(bf.rbfd.AppChangeLog, "en"));
             // START, APPL_INFO, SERIALNR, PREVERSION, CREAINFO, CHANGE_LOG, WRITE_EEP(1)=0; 200 words in
@@ -96,6 +107,11 @@ namespace Upgrader.Tests
             Assert.Contains(Line("MARK_EES", "0004 02 FF FF "), lines);
             Assert.Contains(Line("READ_EEP", "0004 02 "), lines);
             Assert.Contains(Line("WRITE_EEP", "0010 08 30 33 36 39 3C 3F 42 45 "), lines);
+
+            // an .ees that does not parse (an empty last line) fails the build and leaves no .rbf
+            File.AppendAllText(Path.ChangeExtension(rom, ".ees"), Environment.NewLine);
+            Assert.Throws<ArgumentOutOfRangeException>(() => FirmwareFiles.Build(rom));
+            Assert.False(File.Exists(Path.ChangeExtension(rom, ".rbf")));
         }
 
         [Fact]
@@ -137,9 +153,7 @@ namespace Upgrader.Tests
             byte[] loaded;
             using (FileStream fs = new FileStream(enc, FileMode.Open, FileAccess.Read))
                 loaded = Crypto.LoadEncodedFile(fs);
-            // the buffer has the encoded length; the padding beyond the original stays zero
-            Assert.Equal(data, loaded.Take(data.Length).ToArray());
-            Assert.All(loaded.Skip(data.Length), b => Assert.Equal(0, b));
+            Assert.Equal(data, loaded);
 
             data[500] ^= 1;
             File.WriteAllBytes(other, data);
@@ -164,6 +178,9 @@ namespace Upgrader.Tests
                 string rbfe = FirmwareFiles.Build(FirmwareFiles.WriteRom(src, p[0], Convert.ToUInt16(p[1], 16), v[0], v[1], v[2], v[3]));
                 File.Copy(rbfe, Path.Combine(dir, "rbfe", p[0] + ".rbfe"));
             }
+            // a cut-off copy does not decode and is left out
+            byte[] whole = File.ReadAllBytes(Path.Combine(dir, "rbfe", "a13.rbfe"));
+            File.WriteAllBytes(Path.Combine(dir, "rbfe", "cut.rbfe"), whole.Take(whole.Length - 3).ToArray());
 
             RbfManager.ScanRbfFiles(dir, new BootFormat(null, null, null));
 

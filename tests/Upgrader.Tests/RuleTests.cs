@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using Ralvorix.IO;
 using Ralvorix.RBF;
 using Xunit;
@@ -9,8 +10,8 @@ using Xunit;
 namespace Upgrader.Tests
 {
     /// <summary>
-    /// The rules the jobs rest on: CRC framing and resynchronisation of received bytes, and the
-    /// upload's error paths.
+    /// The rules the jobs rest on: CRC framing and resynchronisation of received bytes, closing a
+    /// link, and the upload's error paths.
     /// </summary>
     [Collection("Library")]
     public class RuleTests
@@ -71,11 +72,47 @@ namespace Upgrader.Tests
             Assert.Equal(0, Connection.RxLen);
         }
 
-        static string Firmware()
+        /// <summary>A link closed, opened and closed again stops its receiver (the stand-ins' default devices).</summary>
+        [Theory]
+        [InlineData("USB0")]
+        [InlineData("HID0")]
+        public void LinkClosesAgainAfterReopening(string port)
+        {
+            Connection con = port == "USB0" ? (Connection)new UsbConnection(port) : new HidConnection(port, "1002");
+            FieldInfo receiver = con.GetType().GetField("receiveThread", BindingFlags.NonPublic | BindingFlags.Instance);
+            con.Open();
+            con.Close();
+            con.Open();
+            con.Close();
+            Assert.Null(receiver.GetValue(con));
+        }
+
+        static string Firmware(bool userSettings = false)
         {
             string dir = Path.Combine(Path.GetTempPath(), "ralvorix-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
-            return FirmwareFiles.Build(FirmwareFiles.WriteRom(dir, "overloader", 0xa002, 1, 1));
+            string rom = FirmwareFiles.WriteRom(dir, "overloader", 0xa002, 1, 1);
+            if (userSettings) FirmwareFiles.WriteEes(rom, new Dictionary<int, byte> { { 0x10, 0xFF } });
+            return FirmwareFiles.Build(rom);
+        }
+
+        [Fact]
+        public void EachAnswerGoesBackToTheOrderPoolOnce()
+        {
+            List<string> info = new List<string>();
+            BootFormat bf = new BootFormat(null, f => { }, info.Add);
+            bf.Set_RbfName(Firmware(true));
+            Sent con = new Sent();
+            bf.StartBootAction(con, 3, 0);
+            while (info.Count < 2)
+            {
+                byte id = (byte)(con.Last[2] | 0x80);
+                // the READ_EEP answer: address and count as asked, then the bytes
+                byte[] answer = id == (BootFormat.READ_EEP | 0x80) ? Frame(id, con.Last[3], con.Last[4], 1, 0, 0x21) : Frame(id);
+                bf.HandleBootAck(OrderPool.NewOrder(answer));
+                Assert.False(AppDriver.PoolHoldsAnOrderTwice(), "after the answer to order " + (id & 0x7F));
+            }
+            Assert.Equal("BootLoading successful Finished", info.Last());
         }
 
         [Fact]

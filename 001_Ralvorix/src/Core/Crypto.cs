@@ -30,10 +30,9 @@ namespace Ralvorix.Core
 
                 File.Delete(strNewFilename);
 
+                FileStream fsr = new FileStream(strFilename, FileMode.Open, FileAccess.Read);
                 FileStream fswCry = new FileStream(strNewFilename, FileMode.OpenOrCreate, FileAccess.Write);
                 CryptoStream encStream = new CryptoStream(fswCry, DES.CreateEncryptor(), CryptoStreamMode.Write);
-
-                FileStream fsr = new FileStream(strFilename, FileMode.Open, FileAccess.Read);
 
                 byte[] buffer = new byte[fsr.Length];
 
@@ -51,12 +50,14 @@ namespace Ralvorix.Core
             catch (FileNotFoundException fnf)
             {
                 Base.WriteLine("FEHLER - Datei " + fnf.FileName + " nicht gefunden");
+                throw;
             }
             catch (Exception ex)
             {
                 Base.WriteLine("FEHLER - " + ex.Message);
                 Base.WriteLine("INFO - Targetsite: " + ex.TargetSite.Name);
                 Base.WriteLine("INFO - Source: " + ex.Source);
+                throw;
             }
         }
 
@@ -67,6 +68,7 @@ namespace Ralvorix.Core
         /// <param name="strNewFilename">The original not encoded file name.</param>
         public static void DecodeFile(string strFilename, string strNewFilename)
         {
+            FileStream fswDec = null;
             try
             {
                 DESCryptoServiceProvider DES = new DESCryptoServiceProvider();
@@ -78,7 +80,7 @@ namespace Ralvorix.Core
                 File.Delete(strNewFilename);
 
                 FileStream fsr = new FileStream(strFilename, FileMode.Open, FileAccess.Read);
-                FileStream fswDec = new FileStream(strNewFilename, FileMode.OpenOrCreate, FileAccess.Write);
+                fswDec = new FileStream(strNewFilename, FileMode.OpenOrCreate, FileAccess.Write);
                 CryptoStream encStream = new CryptoStream(fswDec, DES.CreateDecryptor(), CryptoStreamMode.Write);
 
                 byte[] buffer = new byte[fsr.Length];
@@ -93,17 +95,22 @@ namespace Ralvorix.Core
             catch (FileNotFoundException fnf)
             {
                 Base.WriteLine("FEHLER - Datei " + fnf.FileName + " nicht gefunden");
+                throw;
             }
             catch (NullReferenceException nre)
             {
                 Base.WriteLine("FEHLER - NullReference: " + nre.Message);
+                throw;
             }
             catch (Exception ex)
             {
+                // e.g. the padding of the last block is wrong: the output file is closed all the same
+                if (fswDec != null) fswDec.Close();
                 Base.WriteLine("FEHLER - " + ex.Message);
                 Base.WriteLine("INFO - Targetsite: " + ex.TargetSite.Name);
                 Base.WriteLine("INFO - Source: " + ex.Source);
                 Base.WriteLine("INFO - : " + ex.HelpLink);
+                throw;
             }
         }
 
@@ -126,7 +133,10 @@ namespace Ralvorix.Core
 
                 CryptoStream encStream = new CryptoStream(fsE, DES.CreateDecryptor(), CryptoStreamMode.Read);
 
-                encStream.Read(buffer, 0, (int)fsE.Length);
+                // read to the end: the decoded data are shorter than the file by the padding
+                MemoryStream ms = new MemoryStream();
+                encStream.CopyTo(ms);
+                buffer = ms.ToArray();
 
                 encStream.Close();
                 DES.Clear();
@@ -146,6 +156,7 @@ namespace Ralvorix.Core
                 Base.WriteLine("INFO - Targetsite: " + ex.TargetSite.Name);
                 Base.WriteLine("INFO - Source: " + ex.Source);
                 Base.WriteLine("INFO - : " + ex.HelpLink);
+                throw;
             }
 
             return buffer;
@@ -165,15 +176,14 @@ namespace Ralvorix.Core
                 DES.Mode = CipherMode.ECB;
 
                 FileStream fo = new FileStream(origFile, FileMode.Open, FileAccess.Read);
+                byte[] buffero = new byte[fo.Length];
+                fo.Read(buffero, 0, buffero.Length);
+                fo.Close();
 
                 FileStream fe = new FileStream(encoFile, FileMode.Open, FileAccess.Read);
                 CryptoStream encStream = new CryptoStream(fe, DES.CreateDecryptor(), CryptoStreamMode.Read);
 
-                byte[] buffero = new byte[fo.Length];
                 byte[] buffere = new byte[fe.Length];
-
-                fo.Read(buffero, 0, buffero.Length);
-                fo.Close();
 
                 encStream.Read(buffere, 0, buffere.Length);
                 encStream.Close();

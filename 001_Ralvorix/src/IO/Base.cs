@@ -43,7 +43,7 @@ namespace Ralvorix.IO
 
             if (DebugMode)
             {
-                System.Console.WriteLine();
+                System.Console.WriteLine(s);
             }
         }
 
