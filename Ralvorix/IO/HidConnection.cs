@@ -176,16 +176,16 @@ namespace Ralvorix.IO
 
 
             UInt32 dwNumDevices = 0;
-            ushort bSiliconVersion = 0;
+            ushort productId = 0;
             StringBuilder deviceString = new StringBuilder(256);
 
-            bSiliconVersion = uPID;
-            status = CP2110_DLL.HidUart_GetNumDevices(ref dwNumDevices, uVID, bSiliconVersion);
+            productId = uPID;
+            status = CP2110_DLL.HidUart_GetNumDevices(ref dwNumDevices, uVID, productId);
             for (UInt32 j = 0; j < dwNumDevices; j++)
             {
-                if (CP2110_DLL.HidUart_GetString(j, uVID, bSiliconVersion, deviceString, 4) == CP2110_DLL.HID_UART_SUCCESS && Serial.Equals(deviceString.ToString()))
+                if (CP2110_DLL.HidUart_GetString(j, uVID, productId, deviceString, 4) == CP2110_DLL.HID_UART_SUCCESS && Serial.Equals(deviceString.ToString()))
                 {
-                    if (CP2110_DLL.HidUart_Open(ref PortHandle, j, uVID, bSiliconVersion) == CP2110_DLL.HID_UART_SUCCESS)
+                    if (CP2110_DLL.HidUart_Open(ref PortHandle, j, uVID, productId) == CP2110_DLL.HID_UART_SUCCESS)
                     {
                         Base.WriteLine(PortName + "OPEN --> ");
                         receiveThread = new Thread(this.Receiver);
@@ -198,13 +198,13 @@ namespace Ralvorix.IO
                     }
                 }
             }
-            bSiliconVersion = 0xEA80;
-            status = CP2110_DLL.HidUart_GetNumDevices(ref dwNumDevices, uVID, bSiliconVersion);
+            productId = 0xEA80;
+            status = CP2110_DLL.HidUart_GetNumDevices(ref dwNumDevices, uVID, productId);
             for (UInt32 j = 0; j < dwNumDevices; j++)
             {
-                if (CP2110_DLL.HidUart_GetString(j, uVID, bSiliconVersion, deviceString, 4) == CP2110_DLL.HID_UART_SUCCESS && Serial.Equals(deviceString.ToString()))
+                if (CP2110_DLL.HidUart_GetString(j, uVID, productId, deviceString, 4) == CP2110_DLL.HID_UART_SUCCESS && Serial.Equals(deviceString.ToString()))
                 {
-                    if (CP2110_DLL.HidUart_Open(ref PortHandle, j, uVID, bSiliconVersion) == CP2110_DLL.HID_UART_SUCCESS)
+                    if (CP2110_DLL.HidUart_Open(ref PortHandle, j, uVID, productId) == CP2110_DLL.HID_UART_SUCCESS)
                     {
                         Base.WriteLine(PortName + "OPEN --> ");
                         receiveThread = new Thread(this.Receiver);
@@ -258,11 +258,11 @@ namespace Ralvorix.IO
         public override void Transmit(Byte[] b)
         {
             // Frame length comes from its first byte, as set by Connection.Transmit.
-            UInt32 Mask = b[0];
+            UInt32 BytesToWrite = b[0];
             uint BytesWritten = 0;
             int Status = 0;
 
-            Status = CP2110_DLL.HidUart_Write(PortHandle, b, Mask, ref BytesWritten);
+            Status = CP2110_DLL.HidUart_Write(PortHandle, b, BytesToWrite, ref BytesWritten);
 
             if (Status != CP2110_DLL.HID_UART_SUCCESS)
             {

@@ -162,7 +162,7 @@ namespace Ralvorix.IO
 			uint EventMask = 0;
 			uint Queue = 0;
 			// First byte of the frame is its length, so exactly that many bytes are written.
-			UInt32 Mask = b[0];
+			UInt32 BytesToWrite = b[0];
 			uint BytesWritten = 0;
 			int Status = 0;
 
@@ -177,7 +177,7 @@ namespace Ralvorix.IO
 					Base.WriteLine("UsbCheckB" + EventMask + "   " + Queue);
 			}
 
-			Status = SiUSBXp.SI_Write(PortHandle, b, Mask, ref BytesWritten, 0);
+			Status = SiUSBXp.SI_Write(PortHandle, b, BytesToWrite, ref BytesWritten, 0);
 
 			if (Status != SiUSBXp.SI_SUCCESS)
 			{

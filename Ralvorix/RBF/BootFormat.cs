@@ -808,7 +808,7 @@ namespace Ralvorix.RBF
         /// </summary>
         public void BuildRbfFile_From_ROM(string Name, string RbfName, uint SerialNumber)
         {
-            int i, cnt, upname, downname, pagesize, lastaddr, areaanf;
+            int i, cnt, addr, value, pagesize, lastaddr, areaanf;
             int ContMarker = 0;
             StreamReader sr = null;
             string line = null;
@@ -866,27 +866,27 @@ namespace Ralvorix.RBF
 
 				// An unknown controller gives page size -1, making every address start a new page.
 				pagesize = GetControllerPageSize (RBF_ATMEL_AVR, (byte)rbfd.AppController);
-				FileInfo fifi = new FileInfo (Name);
-				if (fifi.Exists) {
+				FileInfo romFile = new FileInfo (Name);
+				if (romFile.Exists) {
 					sr = new StreamReader (Name);
 					cnt = 0;
 					areaanf = lastaddr = 0;
 					while (!sr.EndOfStream) {
 						line = sr.ReadLine ();
-						upname = Int32.Parse (line.Substring (0, 6), NumberStyles.HexNumber);
-						if (upname != lastaddr + 1) {
+						addr = Int32.Parse (line.Substring (0, 6), NumberStyles.HexNumber);
+						if (addr != lastaddr + 1) {
 							if (lastaddr > 0) {
 								PrintRomArea (areaanf, lastaddr);
-								areaanf = upname;
+								areaanf = addr;
 							}
 						}
-						lastaddr = upname;
-						downname = Int32.Parse (line.Substring (7, 4), NumberStyles.HexNumber);
+						lastaddr = addr;
+						value = Int32.Parse (line.Substring (7, 4), NumberStyles.HexNumber);
 
 						// A new page starts a new marker and a SETFLASHPAGE with the page number;
 						// with page size 64, address 0x80 gives page 2. The previous 8-word block
 						// is padded with 0xFFFFFFFF.
-						if ((upname % pagesize) == 0) {
+						if ((addr % pagesize) == 0) {
 							if (cnt > 0) {
 								while (cnt++ < 8) {
 									rbfw.writeLong (0xffffffff);
@@ -897,7 +897,7 @@ namespace Ralvorix.RBF
 							rbfw.writeLong ((uint)ContMarker++);
 							rbfw.writeWord (BootFormat.RBF_SETFLASHPAGE);
 							rbfw.writeWord (4);
-							rbfw.writeLong ((uint)(upname / pagesize));
+							rbfw.writeLong ((uint)(addr / pagesize));
 						}
 
 						// Flash data goes out in WRITEFLASH chunks of exactly 8 words (32 bytes);
@@ -908,7 +908,7 @@ namespace Ralvorix.RBF
 							cnt = 0;
 						}
 
-						rbfw.writeLong ((uint)downname);
+						rbfw.writeLong ((uint)value);
 						cnt++;
 					}
 					while (cnt++ < 8) {
@@ -943,8 +943,8 @@ namespace Ralvorix.RBF
 							rbfw.writeLong ((uint)lastaddr);
 							rbfw.writeLong ((uint)cnt);
 							for (i = 1; i <= cnt; i++) {
-								downname = Int32.Parse (line.Substring (7 + (i * 2), 2), NumberStyles.HexNumber);
-								rbfw.writeLong ((uint)downname);
+								value = Int32.Parse (line.Substring (7 + (i * 2), 2), NumberStyles.HexNumber);
+								rbfw.writeLong ((uint)value);
 							}
 							// Every marked range is followed by a read of the same range, so the
 							// device values are in EEP_Save before the .eep writes.
@@ -978,8 +978,8 @@ namespace Ralvorix.RBF
 							rbfw.writeLong ((uint)lastaddr);
 							rbfw.writeLong ((uint)cnt);
 							for (i = 1; i <= cnt; i++) {
-								downname = Int32.Parse (line.Substring (7 + (i * 2), 2), NumberStyles.HexNumber);
-								rbfw.writeLong ((uint)downname);
+								value = Int32.Parse (line.Substring (7 + (i * 2), 2), NumberStyles.HexNumber);
+								rbfw.writeLong ((uint)value);
 							}
 						}
 					}
@@ -1034,17 +1034,17 @@ namespace Ralvorix.RBF
         {
             ushort chunk = 0;
             bool quit = false;
-            ushort upname, downname;
+            ushort len, number;
             uint value, cnt, aaddr;
-            bool multi;
+            bool encoded;
 
 
             try
             {
                 fsRbf = new FileStream(rbfd.RbfPath, FileMode.Open);
                 RbfBuf = new byte[fsRbf.Length];
-                multi = !rbfd.RbfPath.EndsWith(".rbf");
-                if (!multi) fsRbf.Read(RbfBuf, 0, (int)fsRbf.Length);
+                encoded = !rbfd.RbfPath.EndsWith(".rbf");
+                if (!encoded) fsRbf.Read(RbfBuf, 0, (int)fsRbf.Length);
                 else RbfBuf = Crypto.LoadEncodedFile(fsRbf);
 
                 rbfr = new RbfReader(this);
@@ -1071,7 +1071,7 @@ namespace Ralvorix.RBF
                 switch (chunk)
                 {
                     case RBF_START:
-                        upname = rbfr.readWord();
+                        len = rbfr.readWord();
                         rbfd.RbfMajorVersion = (byte)rbfr.readWord();
                         rbfd.RbfMinorVersion = (byte)rbfr.readWord();
                         s.AppendFormat("Ralvorix Boot Format Version {0}.{1}", rbfd.RbfMajorVersion, rbfd.RbfMinorVersion);
@@ -1080,18 +1080,18 @@ namespace Ralvorix.RBF
                         quit = true;
                         break;
                     case RBF_CONTINUE_MARKER:
-                        upname = rbfr.readWord();
-                        downname = (ushort)(rbfr.readLong() & 0xffff);
-                        s.Append(string.Format("{0:X}", downname).PadLeft(4, '0'));
-                        s.Append(" --> " + downname);
+                        len = rbfr.readWord();
+                        number = (ushort)(rbfr.readLong() & 0xffff);
+                        s.Append(string.Format("{0:X}", number).PadLeft(4, '0'));
+                        s.Append(" --> " + number);
                         break;
                     case RBF_SETFLASHPAGE:
-                        upname = rbfr.readWord();
-                        downname = (ushort)(rbfr.readLong() & 0xffff);
-                        s.Append(string.Format("{0:X}", downname).PadLeft(4, '0'));
+                        len = rbfr.readWord();
+                        number = (ushort)(rbfr.readLong() & 0xffff);
+                        s.Append(string.Format("{0:X}", number).PadLeft(4, '0'));
                         break;
                     case RBF_WRITEFLASH:
-                        upname = rbfr.readWord();
+                        len = rbfr.readWord();
                         for (cnt = 0; cnt < 8; cnt++)
                         {
                             value = rbfr.readLong();
@@ -1100,7 +1100,7 @@ namespace Ralvorix.RBF
                         }
                         break;
                     case RBF_WRITE_EEP:
-                        upname = rbfr.readWord();
+                        len = rbfr.readWord();
                         aaddr = rbfr.readLong();
                         cnt = rbfr.readLong();
                         s.Append(string.Format("{0:X}", aaddr).PadLeft(4, '0'));
@@ -1114,7 +1114,7 @@ namespace Ralvorix.RBF
                         }
                         break;
                     case RBF_MARK_EES:
-                        upname = rbfr.readWord();
+                        len = rbfr.readWord();
                         aaddr = rbfr.readLong();
                         cnt = rbfr.readLong();
                         s.Append(string.Format("{0:X}", aaddr).PadLeft(4, '0'));
@@ -1128,7 +1128,7 @@ namespace Ralvorix.RBF
                         }
                         break;
                     case RBF_READ_EEP:
-                        upname = rbfr.readWord();
+                        len = rbfr.readWord();
                         aaddr = rbfr.readLong();
                         cnt = rbfr.readLong();
                         s.Append(string.Format("{0:X}", aaddr).PadLeft(4, '0'));
@@ -1137,7 +1137,7 @@ namespace Ralvorix.RBF
                         s.Append(" ");
                         break;
                     case RBF_APPL_INFO:
-                        upname = rbfr.readWord();
+                        len = rbfr.readWord();
                         rbfd.AppMagixNumber = (ushort)(rbfr.readLong() & 0xffff);
                         value = rbfr.readLong();
                         rbfd.AppMajorVersion = (byte)((value >> 8) & 0xff);
@@ -1155,13 +1155,13 @@ namespace Ralvorix.RBF
                         s.Append("> ");
                         break;
                     case RBF_APPL_SERIALNR:
-                        upname = rbfr.readWord();
+                        len = rbfr.readWord();
                         rbfd.AppSerialNumber = rbfr.readLong();
                         s.Append(string.Format("{0:D}", rbfd.AppSerialNumber).PadLeft(8, '0'));
 
                         // A length over 4 means the chunk also carries the upgrade version and
                         // creation time; short chunks hold only the serial number.
-                        if (upname > 4)
+                        if (len > 4)
                         {
                             value = rbfr.readLong();
                             rbfd.AppPreMajorVersU = (byte)((value >> 8) & 0xff);
@@ -1176,7 +1176,7 @@ namespace Ralvorix.RBF
                         }
                         break;
                     case RBF_APPL_PREVERSION:
-                        upname = rbfr.readWord();
+                        len = rbfr.readWord();
                         value = rbfr.readLong();
                         rbfd.AppPreMajorVersU = (byte)((value >> 8) & 0xff);
                         rbfd.AppPreMinorVersU = (byte)(value & 0xff);
@@ -1191,29 +1191,29 @@ namespace Ralvorix.RBF
                         s.AppendFormat("{0:D}", rbfd.AppPreMinorVersD + " ");
                         break;
                     case RBF_APPL_CREAINFO:
-                        upname = rbfr.readWord();
+                        len = rbfr.readWord();
                         rbfd.AppCreationInfo = rbfr.readString(RBF_APPL_CREAINFO_SIZE);
                         s.Append("<");
                         s.Append(rbfd.AppCreationInfo.Substring(0, RBF_APPL_CREAINFO_SIZE));
                         s.Append("> ");
                         break;
                     case RBF_CHANGE_LOG:
-                        upname = rbfr.readWord();
-                        rbfd.AppChangeLog = rbfr.readString(upname);
+                        len = rbfr.readWord();
+                        rbfd.AppChangeLog = rbfr.readString(len);
                         s.Append(rbfd.AppChangeLog);
                         break;
                     case RBF_PIC_FLASHSET:
                     case RBF_PIC_FLASHWRITE:
                     case RBF_PIC_FLASHREAD:
                     case RBF_PIC_FLASHSAVE:
-                        upname = rbfr.readWord();
+                        len = rbfr.readWord();
                         aaddr = rbfr.readLong();
                         s.Append(string.Format("{0:X}", aaddr).PadLeft(8, '0'));
                         value = rbfr.readLong() & 0xffff;
                         s.AppendFormat("{0}", (value < PicFlashNames.Length) ? PicFlashNames[value] : string.Empty);
                         break;
                     case RBF_PIC_FLASHDATA:
-                        upname = rbfr.readWord();
+                        len = rbfr.readWord();
                         for (cnt = 0; cnt < 16; cnt++)
                         {
                             value = rbfr.readLong() & 0xffff;
@@ -1261,7 +1261,7 @@ namespace Ralvorix.RBF
         /// </summary>
         public void StartBootAction(Connection con, byte HeadLen, int iContAt)
         {
-            bool multi;
+            bool encoded;
 
             this.con = con;
             this.HeadLen = HeadLen;
@@ -1279,8 +1279,8 @@ namespace Ralvorix.RBF
                 RbfBuf = new byte[fsRbf.Length];
                 // Files ending in .rbf are read raw; any other name, such as the .rbfe written by
                 // the builders, is decrypted first.
-                multi = !rbfd.RbfPath.EndsWith(".rbf");
-                if (!multi) fsRbf.Read(RbfBuf, 0, (int)fsRbf.Length);
+                encoded = !rbfd.RbfPath.EndsWith(".rbf");
+                if (!encoded) fsRbf.Read(RbfBuf, 0, (int)fsRbf.Length);
                 else RbfBuf = Crypto.LoadEncodedFile(fsRbf);
 
                 rbfr = new RbfReader(this);
@@ -1326,18 +1326,18 @@ namespace Ralvorix.RBF
         /// </summary>
         private void DoSetContMarker()
         {
-            ushort upname;
+            ushort len;
             
-            upname = rbfr.readWord();
+            len = rbfr.readWord();
             ContMarker = (int)rbfr.readLong();
         }
 
         private Order BuildSetFlashPage()
         {
-			ushort upname;
+			ushort len;
 			uint value;
 
-			upname = rbfr.readWord();
+			len = rbfr.readWord();
 				value = rbfr.readLong() & 0xffff;
 
             Order o = OrderPool.NewOrder((byte)SETFLASHPAGE, HeadLen);
@@ -1363,10 +1363,10 @@ namespace Ralvorix.RBF
         private void DoMarkEES()
         {
 			uint addr, cnt, i;
-            ushort upname;
+            ushort len;
             byte value;
 
-            upname = rbfr.readWord();
+            len = rbfr.readWord();
 			addr = rbfr.readLong() & 0xffff;
 			cnt = rbfr.readLong() & 0xffff;
 				for (i = 0; i < cnt; i++) {
@@ -1378,9 +1378,9 @@ namespace Ralvorix.RBF
         private void DoReadEEP()
         {
 			uint addr, cnt;
-            ushort upname;
+            ushort len;
 
-            upname = rbfr.readWord();
+            len = rbfr.readWord();
 			addr = rbfr.readLong() & 0xffff;
 			cnt = rbfr.readLong() & 0xffff;
 
@@ -1400,11 +1400,11 @@ namespace Ralvorix.RBF
         private void DoWriteEEP()
         {
 			uint addr, cnt, i;
-            ushort upname;
+            ushort len;
             byte value;
 
 			Order o = OrderPool.NewOrder((byte)WRITE_EEP, HeadLen);
-            upname = rbfr.readWord();
+            len = rbfr.readWord();
 			addr = rbfr.readLong() & 0xffff;
 			cnt = rbfr.readLong() & 0xffff;
 			o.AddWord(addr);
@@ -1427,15 +1427,15 @@ namespace Ralvorix.RBF
 
         private void DoWriteFlash()
         {
-            ushort upname, cis;
-			upname = rbfr.readWord();
+            ushort len, word;
+			len = rbfr.readWord();
 
 
             Order o = OrderPool.NewOrder((byte)WRITEFLASH, HeadLen);
             for (int j = 0; j < 8; j++)
             {
-                cis = (ushort)(rbfr.readLong() & 0xffff);
-                o.AddWord(cis);
+                word = (ushort)(rbfr.readLong() & 0xffff);
+                o.AddWord(word);
             }
             con.Transmit(o);
             OrderPool.FreeOrder(o);
@@ -1444,8 +1444,8 @@ namespace Ralvorix.RBF
 
         private void DoWriteFlashReady()
         {
-            ushort upname;
-            upname = rbfr.readWord();
+            ushort len;
+            len = rbfr.readWord();
 
             Order o = OrderPool.NewOrder((byte)WRITEFLASHREADY, HeadLen);
             con.Transmit(o);
@@ -1456,8 +1456,8 @@ namespace Ralvorix.RBF
 
         private void DoPicEraseAppl()
         {
-            ushort upname;
-            upname = rbfr.readWord();
+            ushort len;
+            len = rbfr.readWord();
 
             Order o = OrderPool.NewOrder((byte)ERASE_AP, HeadLen);
             con.Transmit(o);
@@ -1471,8 +1471,8 @@ namespace Ralvorix.RBF
         /// </summary>
         private void DoPicFlashSet()
         {
-            ushort upname;
-            upname = rbfr.readWord();
+            ushort len;
+            len = rbfr.readWord();
             FlashAddr = rbfr.readLong();
             FlashTyp = (ushort)(rbfr.readLong() & 0xffff);
             FlashLen = 0;
@@ -1486,36 +1486,36 @@ namespace Ralvorix.RBF
         /// </summary>
         private void DoPicFlashData()
         {
-            ushort upname, cis;
-            upname = rbfr.readWord();
+            ushort len, word;
+            len = rbfr.readWord();
 
             switch (FlashTyp)
             {
                 case 0:
                     for (int j = 0; j < 8; j++)
                     {
-                        cis = (ushort)(rbfr.readLong() & 0xffff);
-                        AddFlashByte((byte)((cis >> 8) & 0xff));
-                        AddFlashByte((byte)(cis & 0xff));
-                        cis = (ushort)(rbfr.readLong() & 0xffff);
-                        AddFlashByte((byte)((cis >> 8) & 0xff));
+                        word = (ushort)(rbfr.readLong() & 0xffff);
+                        AddFlashByte((byte)((word >> 8) & 0xff));
+                        AddFlashByte((byte)(word & 0xff));
+                        word = (ushort)(rbfr.readLong() & 0xffff);
+                        AddFlashByte((byte)((word >> 8) & 0xff));
                     }
                     break;
                 case 1:
                     for (int j = 0; j < 8; j++)
                     {
-                        cis = (ushort)(rbfr.readLong() & 0xffff);
-                        AddFlashByte((byte)((cis >> 8) & 0xff));
-                        AddFlashByte((byte)(cis & 0xff));
-                        cis = (ushort)(rbfr.readLong() & 0xffff);
+                        word = (ushort)(rbfr.readLong() & 0xffff);
+                        AddFlashByte((byte)((word >> 8) & 0xff));
+                        AddFlashByte((byte)(word & 0xff));
+                        word = (ushort)(rbfr.readLong() & 0xffff);
                     }
                     break;
                 case 2:
                     for (int j = 0; j < 16; j++)
                     {
-                        cis = (ushort)(rbfr.readLong() & 0xffff);
-                        AddFlashByte((byte)((cis >> 8) & 0xff));
-                        AddFlashByte((byte)(cis & 0xff));
+                        word = (ushort)(rbfr.readLong() & 0xffff);
+                        AddFlashByte((byte)((word >> 8) & 0xff));
+                        AddFlashByte((byte)(word & 0xff));
                     }
                     break;
             }
@@ -1529,8 +1529,8 @@ namespace Ralvorix.RBF
         /// </summary>
         private void DoPicFlashMark()
         {
-            ushort upname;
-            upname = rbfr.readWord();
+            ushort len;
+            len = rbfr.readWord();
             FlashAddr = rbfr.readLong();
             FlashTyp = (ushort)(rbfr.readLong() & 0xffff);
             for (int j = 0; j < FlashLen; j++) EEP_Mark[j] = FlashData[j];
@@ -1546,8 +1546,8 @@ namespace Ralvorix.RBF
         /// </summary>
         private void DoPicFlashWrite()
         {
-            ushort upname;
-            upname = rbfr.readWord();
+            ushort len;
+            len = rbfr.readWord();
             FlashAddr = rbfr.readLong();
             FlashTyp = (ushort)(rbfr.readLong() & 0xffff);
 
@@ -1586,8 +1586,8 @@ namespace Ralvorix.RBF
         /// </summary>
         private void DoPicFlashRead()
         {
-            ushort upname;
-            upname = rbfr.readWord();
+            ushort len;
+            len = rbfr.readWord();
             FlashAddr = rbfr.readLong();
             FlashTyp = (ushort)(rbfr.readLong() & 0xffff);
 
