@@ -277,7 +277,7 @@ namespace Ralvorix
 			// Ask for fresh boot data; its reply drives the automatic start or resume in
 			// HandleBootData.
 			if( pl.con != null)
-				pl.con.Transmit( OrderPool.NewOrder( 101, pl.HeadLen ) );
+				pl.con.Transmit( OrderPool.NewOrder( BootFormat.GETBOOTDATA, pl.HeadLen ) );
 		}
 		#endregion
 		#region --------- InfoLogger ---------------------------------------------
@@ -533,7 +533,7 @@ namespace Ralvorix
 				doStartDevice = false;
 				if( pl.con != null )
 				{
-					pl.con.Transmit(OrderPool.NewOrder(100, pl.HeadLen) );
+					pl.con.Transmit(OrderPool.NewOrder(BootFormat.STARTAPPLICATION, pl.HeadLen) );
 					Base.WriteLine("Gerät wird automatisch gestartet");
 				}
 			}
@@ -542,7 +542,7 @@ namespace Ralvorix
 		
 		private void ReadLapCounterApplIndicator()
 		{
-			Order o = OrderPool.NewOrder( 107, pl.HeadLen );
+			Order o = OrderPool.NewOrder( BootFormat.READ_EEP, pl.HeadLen );
 			o.AddWord( 0 );					// address
 			o.AddWord( 2 );					// length
 			pl.con.Transmit( o );
@@ -563,11 +563,11 @@ namespace Ralvorix
 			{
 				switch( orderType & ~0x80 )
 				{
-					case 3:
+					case SECCLOCK:
 						Base.WriteLine("LapCounter Sekundentelegramm");
 						OrderPool.FreeOrder(o);
 						return;
-					case 101:
+					case BootFormat.GETBOOTDATA:
 						ReceiveBootDataCallback   bootData = new ReceiveBootDataCallback( ReceiveBootData );
 						// ReceiveBootData touches controls, so Invoke runs it on the UI thread and
 						// waits for it.
@@ -576,7 +576,7 @@ namespace Ralvorix
 				}
 				
 				if( !LoadingIsActive &&
-					( orderType & ~0x80 ) == 107 )
+					( orderType & ~0x80 ) == BootFormat.READ_EEP )
 				{
 					// A 107 reply arriving while no load runs answers ReadLapCounterApplIndicator.
 					// Only its byte at 3+5, EEPROM[1] behind the three-byte header (20 means
@@ -680,7 +680,7 @@ namespace Ralvorix
 
 				try
 				{
-					pl.con.Transmit( OrderPool.NewOrder( 101, pl.HeadLen ) );
+					pl.con.Transmit( OrderPool.NewOrder( BootFormat.GETBOOTDATA, pl.HeadLen ) );
 				}
 				catch( Exception exc ) 
 				{ 

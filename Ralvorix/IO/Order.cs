@@ -9,7 +9,7 @@ namespace Ralvorix.IO
 		private const int ORDERBUFLEN = 400;
 
 		public byte[] Buf = new byte[ORDERBUFLEN];
-		public byte[] Buf0 = new byte[400];
+		public byte[] Buf0 = new byte[ORDERBUFLEN];
 		public int Len = 0;
 
 		public Order()

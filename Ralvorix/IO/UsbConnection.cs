@@ -35,8 +35,8 @@ namespace Ralvorix.IO
 			UInt32 PortNum;
 			string PortName = "";
 			string PortSerial = "";
-			Byte[] SerialBuffer = new byte[256];
-			Byte[] DescBuffer = new byte[256];
+			Byte[] SerialBuffer = new byte[SiUSBXp.SI_MAX_DEVICE_STRLEN];
+			Byte[] DescBuffer = new byte[SiUSBXp.SI_MAX_DEVICE_STRLEN];
 			int i;
 
 			if (SiUSBXp.SI_GetNumDevices(out PortNum) == SiUSBXp.SI_SUCCESS)
@@ -44,7 +44,7 @@ namespace Ralvorix.IO
 				for(UInt32 ix = 0; ix < PortNum; ix++)
 				{
 					PortSerial = PortName = "";
-					if (SiUSBXp.SI_GetProductString(ix, SerialBuffer, 0) == SiUSBXp.SI_SUCCESS)
+					if (SiUSBXp.SI_GetProductString(ix, SerialBuffer, SiUSBXp.SI_RETURN_SERIAL_NUMBER) == SiUSBXp.SI_SUCCESS)
 					{
 						// Driver strings are NUL-terminated; at most 255 characters are taken.
 						for (i = 0; i < 255; i++)
@@ -53,7 +53,7 @@ namespace Ralvorix.IO
 						PortSerial = System.Text.Encoding.ASCII.GetString(SerialBuffer, 0, i);
 					}
 
-					if (SiUSBXp.SI_GetProductString(ix, DescBuffer, 1) == SiUSBXp.SI_SUCCESS)
+					if (SiUSBXp.SI_GetProductString(ix, DescBuffer, SiUSBXp.SI_RETURN_DESCRIPTION) == SiUSBXp.SI_SUCCESS)
 					{
 						for (i = 0; i < 255; i++)
 							if (DescBuffer[i] == 0) break;

@@ -453,9 +453,9 @@ namespace Ralvorix.RBF
             FileNameExt = false;
             MemRows = new ArrayList();
 
-            for (j = 0; j < 512; j++) MemRows.Add(new RbfPicMemRow(0, (uint)0, (uint)j));
-            for (j = 0; j < 32; j++) MemRows.Add(new RbfPicMemRow(1, (uint)0x7f0000, (uint)j));
-            for (j = 0; j < 1; j++) MemRows.Add(new RbfPicMemRow(2, (uint)0xf80000, (uint)j));
+            for (j = 0; j < RbfPicMemRow.PM_SIZE; j++) MemRows.Add(new RbfPicMemRow(RbfPicMemRow.TYP_PROGRAM, 0, (uint)j));
+            for (j = 0; j < RbfPicMemRow.EE_SIZE; j++) MemRows.Add(new RbfPicMemRow(RbfPicMemRow.TYP_EEPROM, 0x7f0000, (uint)j));
+            for (j = 0; j < RbfPicMemRow.CM_SIZE; j++) MemRows.Add(new RbfPicMemRow(RbfPicMemRow.TYP_CONFIG, 0xf80000, (uint)j));
 
             s.Length = 0;
             while (!sr.EndOfStream && !FileNameExt)
@@ -556,12 +556,12 @@ namespace Ralvorix.RBF
                     mr.Print();
                     if ((mr.getWord(0) == BOOT_MAGIC_A) && (mr.getWord(2) == BOOT_MAGIC_B))
                     {
-                        rbfd.AppMagixNumber = (ushort)mr.getWord(4);
+                        rbfd.AppMagixNumber = mr.getWord(4);
                         Base.WriteLine(string.Format("AppMagicNumber: {0:X}", rbfd.AppMagixNumber).PadLeft(4, '0'));
                         rbfd.AppMinorVersion = (byte)(mr.getWord(6) & 0xff);
                         rbfd.AppMajorVersion = (byte)((mr.getWord(6) >> 8) & 0xff);
                         Base.WriteLine(string.Format("Version       : {0}.{1}", rbfd.AppMajorVersion, rbfd.AppMinorVersion));
-                        rbfd.AppController = (uint)mr.getWord(8);
+                        rbfd.AppController = mr.getWord(8);
                         Base.WriteLine("AppController : " + string.Format("{0:X}", rbfd.AppController).PadLeft(4, '0'));
                         s.Length = 0;
                         for (i = 0; i < 8; i++)
@@ -689,7 +689,7 @@ namespace Ralvorix.RBF
                 rbfw.writeLong(rbfd.AppPreMajorVersD * 0x100u + rbfd.AppPreMinorVersD);
 
                 rbfw.writeWord(RBF_APPL_CREAINFO);
-                rbfw.writeWord((ushort)RBF_APPL_CREAINFO_SIZE);
+                rbfw.writeWord(RBF_APPL_CREAINFO_SIZE);
                 rbfw.writeString(rbfd.AppCreationInfo.Substring(0, RBF_APPL_CREAINFO_SIZE));
 
 
@@ -714,7 +714,7 @@ namespace Ralvorix.RBF
 
                         // For EEPROM rows with parameters to keep, the device copy is read first
                         // so DoPicFlashWrite can restore marked bytes.
-                        if ((mr.m_Typ == 1) && (mr.hasSaveData()))
+                        if ((mr.m_Typ == RbfPicMemRow.TYP_EEPROM) && (mr.hasSaveData()))
                         {
                             rbfw.writeWord(BootFormat.RBF_PIC_FLASHREAD);
                             rbfw.writeWord(8);
@@ -848,7 +848,7 @@ namespace Ralvorix.RBF
 				rbfw.writeLong (rbfd.AppPreMajorVersD * 0x100u + rbfd.AppPreMinorVersD);
 
 				rbfw.writeWord (RBF_APPL_CREAINFO);
-				rbfw.writeWord ((ushort)RBF_APPL_CREAINFO_SIZE);
+				rbfw.writeWord (RBF_APPL_CREAINFO_SIZE);
 				rbfw.writeString (rbfd.AppCreationInfo.Substring (0, RBF_APPL_CREAINFO_SIZE));
 
 
@@ -1340,7 +1340,7 @@ namespace Ralvorix.RBF
 			len = rbfr.readWord();
 				value = rbfr.readLong() & 0xffff;
 
-            Order o = OrderPool.NewOrder((byte)SETFLASHPAGE, HeadLen);
+            Order o = OrderPool.NewOrder(SETFLASHPAGE, HeadLen);
             o.AddWord(value);
             return o;
         }
@@ -1384,7 +1384,7 @@ namespace Ralvorix.RBF
 			addr = rbfr.readLong() & 0xffff;
 			cnt = rbfr.readLong() & 0xffff;
 
-			Order o = OrderPool.NewOrder((byte)READ_EEP, HeadLen);
+			Order o = OrderPool.NewOrder(READ_EEP, HeadLen);
             o.AddWord(addr);
             o.AddWord(cnt);
             con.Transmit(o);
@@ -1403,7 +1403,7 @@ namespace Ralvorix.RBF
             ushort len;
             byte value;
 
-			Order o = OrderPool.NewOrder((byte)WRITE_EEP, HeadLen);
+			Order o = OrderPool.NewOrder(WRITE_EEP, HeadLen);
             len = rbfr.readWord();
 			addr = rbfr.readLong() & 0xffff;
 			cnt = rbfr.readLong() & 0xffff;
@@ -1431,7 +1431,7 @@ namespace Ralvorix.RBF
 			len = rbfr.readWord();
 
 
-            Order o = OrderPool.NewOrder((byte)WRITEFLASH, HeadLen);
+            Order o = OrderPool.NewOrder(WRITEFLASH, HeadLen);
             for (int j = 0; j < 8; j++)
             {
                 word = (ushort)(rbfr.readLong() & 0xffff);
@@ -1447,7 +1447,7 @@ namespace Ralvorix.RBF
             ushort len;
             len = rbfr.readWord();
 
-            Order o = OrderPool.NewOrder((byte)WRITEFLASHREADY, HeadLen);
+            Order o = OrderPool.NewOrder(WRITEFLASHREADY, HeadLen);
             con.Transmit(o);
             OrderPool.FreeOrder(o);
             WaitAck = true;
@@ -1459,7 +1459,7 @@ namespace Ralvorix.RBF
             ushort len;
             len = rbfr.readWord();
 
-            Order o = OrderPool.NewOrder((byte)ERASE_AP, HeadLen);
+            Order o = OrderPool.NewOrder(ERASE_AP, HeadLen);
             con.Transmit(o);
             OrderPool.FreeOrder(o);
             WaitAck = true;
@@ -1491,7 +1491,7 @@ namespace Ralvorix.RBF
 
             switch (FlashTyp)
             {
-                case 0:
+                case RbfPicMemRow.TYP_PROGRAM:
                     for (int j = 0; j < 8; j++)
                     {
                         word = (ushort)(rbfr.readLong() & 0xffff);
@@ -1501,7 +1501,7 @@ namespace Ralvorix.RBF
                         AddFlashByte((byte)((word >> 8) & 0xff));
                     }
                     break;
-                case 1:
+                case RbfPicMemRow.TYP_EEPROM:
                     for (int j = 0; j < 8; j++)
                     {
                         word = (ushort)(rbfr.readLong() & 0xffff);
@@ -1510,7 +1510,7 @@ namespace Ralvorix.RBF
                         word = (ushort)(rbfr.readLong() & 0xffff);
                     }
                     break;
-                case 2:
+                case RbfPicMemRow.TYP_CONFIG:
                     for (int j = 0; j < 16; j++)
                     {
                         word = (ushort)(rbfr.readLong() & 0xffff);

@@ -63,7 +63,7 @@ namespace Ralvorix.RBF
         /// </summary>
         public int intAppVersion
         {
-            get { return (int)(AppMajorVersion * 256 + AppMinorVersion); }
+            get { return AppMajorVersion * 256 + AppMinorVersion; }
         }
 
         /// <summary>
@@ -71,7 +71,7 @@ namespace Ralvorix.RBF
         /// </summary>
         public int intAppPreVersU
         {
-            get { return (int)(AppPreMajorVersU * 256 + AppPreMinorVersU); }
+            get { return AppPreMajorVersU * 256 + AppPreMinorVersU; }
         }
 
         public string RbfPath = null;

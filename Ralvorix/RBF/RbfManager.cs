@@ -42,7 +42,7 @@ namespace Ralvorix.RBF
                 RbfFiles.Clear();
                 for (int i = 0; i < RbfFileName.Length; i++)
                 {
-                    RbfDescription rbfd = new RbfDescription(RbfFileName[i].ToString());
+                    RbfDescription rbfd = new RbfDescription(RbfFileName[i]);
                     bf.Set_RbfName(rbfd.RbfPath);
                     // Files whose header does not parse to Flag 0 are left out of the list.
                     if (bf.Flag == 0)

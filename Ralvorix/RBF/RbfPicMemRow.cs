@@ -97,7 +97,7 @@ namespace Ralvorix.RBF
                     m_Address.ToString("X").PadLeft(6, '0') + ".." + (m_Address + m_RowSize * 2 - 2).ToString("X").PadLeft(6, '0'));
 
             // Unwritten data reads as 0xFFFF, the erased value; the mask is left at zero.
-            for (int i = 0; i < (m_RowSize << 1); i++) m_Data[i] = (ushort)0xFFFF;
+            for (int i = 0; i < (m_RowSize << 1); i++) m_Data[i] = 0xFFFF;
         }
 
         /// <summary>
@@ -126,7 +126,7 @@ namespace Ralvorix.RBF
             // Swaps the bytes of the stored word, e.g. 0x1234 becomes 0x3412; the upper bits of
             // the shift are cut off by the final cast.
             uint retval = (uint)m_Data[ix] << 8;
-            retval = (uint)((uint)retval | ((m_Data[ix] >> 8) & 0xFF));
+            retval = (uint)(retval | ((m_Data[ix] >> 8) & 0xFF));
             return ((ushort)retval);
         }
 
@@ -160,7 +160,7 @@ namespace Ralvorix.RBF
         public ushort getWordS(int ix)
         {
             uint retval = (uint)m_Mask[ix] << 8;
-            retval = (uint)((uint)retval | ((m_Mask[ix] >> 8) & 0xFF));
+            retval = (uint)(retval | ((m_Mask[ix] >> 8) & 0xFF));
             return ((ushort)retval);
         }
         /// <summary>
@@ -178,7 +178,7 @@ namespace Ralvorix.RBF
             if (Addr >= m_Address + m_RowSize * 2) return (false);
 
             // The logged value is base plus the full address, not the offset within the row.
-            Base.WriteLine(" INSERT " + ((UInt32)m_Address + Addr).ToString("X"));
+            Base.WriteLine(" INSERT " + (m_Address + Addr).ToString("X"));
 
             m_Mask[Addr - m_Address] = (UInt16)val;
             s_Empty = false;
