@@ -443,14 +443,14 @@ namespace Ralvorix.RBF
         public void BuildMemRows(string Name)
         {
             int j, i, iext, v;
-            bool dataflag, FileNameExt;
+            bool dataflag, InsertFailed;
             StreamReader sr = new StreamReader(Name);
             string line = null;
             int UpperAddr = 0;
 
 
             dataflag = false;
-            FileNameExt = false;
+            InsertFailed = false;
             MemRows = new ArrayList();
 
             for (j = 0; j < RbfPicMemRow.PM_SIZE; j++) MemRows.Add(new RbfPicMemRow(RbfPicMemRow.TYP_PROGRAM, 0, (uint)j));
@@ -458,7 +458,7 @@ namespace Ralvorix.RBF
             for (j = 0; j < RbfPicMemRow.CM_SIZE; j++) MemRows.Add(new RbfPicMemRow(RbfPicMemRow.TYP_CONFIG, 0xf80000, (uint)j));
 
             s.Length = 0;
-            while (!sr.EndOfStream && !FileNameExt)
+            while (!sr.EndOfStream && !InsertFailed)
             {
                 line = sr.ReadLine();
 
@@ -482,7 +482,7 @@ namespace Ralvorix.RBF
                             if (!dataflag)
                             {
                                 Base.WriteLine(string.Format(" INSERT FAILED {0:X}", i).PadLeft(8, '0'));
-                                FileNameExt = true;
+                                InsertFailed = true;
                             }
 
                             i++;
