@@ -753,14 +753,14 @@ namespace Ralvorix
 		private void dgDeviceList_CellClick(object sender, DataGridViewCellEventArgs e)
 		{
 			if( e.RowIndex < 0 ) return;
+			// Only one port is connected at a time: close the one used before.
+			if (!LoadingIsActive) CloseConnection();
 
 			// die Nummer der gerade angewählten Schnittstelle
 			lbPortList.SelectedIndex = e.RowIndex;
 			
 			// rbfDescription und DevSerialNumber und AppMagic ist möglicherweise schon vorhanden
 			
-			// Only one port is connected at a time: close the one used before.
-			if (e.ColumnIndex == COL_ACTION_BUTTON && !LoadingIsActive) CloseConnection();
 			// pl wird auch in anderen Funktionen gebraucht das ist der PortList.Element
 			pl = (PortList) lbPortList.SelectedItem;
 			

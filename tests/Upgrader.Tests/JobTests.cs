@@ -302,6 +302,12 @@ namespace Upgrader.Tests
             {
                 app.WaitForSearch();
                 RunUpdate(app, false, 0);
+                // a cancelled version dialog of the other row closes the link of the row updated first
+                app.ClickCell(1, 4);
+                VersionSelectionBox vsb = app.Dialog<VersionSelectionBox>();
+                app.Ui(() => { AppDriver.Control<Button>(vsb, "buttonBreak").PerformClick(); return 0; });
+                app.WaitFor(() => !app.Get<bool>("LockDeviceChange"), "the dialog to close");
+                Assert.Null(app.Row(0).con);
                 RunUpdate(app, false, 1);
             }
 
